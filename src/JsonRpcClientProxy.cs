@@ -270,7 +270,7 @@ namespace {typeof(JsonRpcClientProxy).Namespace}
             while (types.Count > 0)
             {
                 var type = types.Dequeue();
-                type.GetInterfaces().ToList().ForEach(x => types.Enqueue(x));
+                if (type == typeof(T)) type.GetInterfaces().ToList().ForEach(x => types.Enqueue(x));
 
                 type.GetMethods().Where(m => m.GetCustomAttributes(typeof(OperationContractAttribute), true).Any()).ToList().ForEach(m =>
                 {
