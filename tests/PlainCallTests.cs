@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Net;
-using System.ServiceModel;
 using Think.RPC.Client.Primitives;
 using Xunit;
 

@@ -9,7 +9,6 @@ using System.Net;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.ServiceModel;
-using System.Text;
 using System.Threading.Tasks;
 using Think.Binary;
 using Think.Encryption;
