@@ -134,9 +134,6 @@ namespace Think.Json
                 case Enum e:
                     writer.WriteNumberValue(Convert.ToInt64(e));
                     return;
-                case char c:
-                    writer.WriteStringValue(c.ToString());
-                    return;
                 case Guid g:
                     writer.WriteStringValue(g.ToString());
                     return;
