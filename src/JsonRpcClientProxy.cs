@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Dynamic;
 using System.IO;
@@ -29,9 +30,8 @@ namespace Think.RPC.Client
             Aes
         }
 
-        private static readonly IDictionary<Type, Type> _proxyCache = new Dictionary<Type, Type>();
-        private static Dictionary<Type, Func<string,RpcSecurity, byte[], Type, IJsonRPCClientInspector, string, object>> _creatorsCache = new Dictionary<Type, Func<string, RpcSecurity, byte[], Type, IJsonRPCClientInspector, string, object>>();
-        private static readonly SHA1 _hashSHA1 = SHA1.Create();
+        private static readonly IDictionary<Type, Type> _proxyCache = new ConcurrentDictionary<Type, Type>();
+        private static ConcurrentDictionary<Type, Func<string,RpcSecurity, byte[], Type, IJsonRPCClientInspector, string, object>> _creatorsCache = new ConcurrentDictionary<Type, Func<string, RpcSecurity, byte[], Type, IJsonRPCClientInspector, string, object>>();
 
         public static object Create(string url, RpcSecurity secure = RpcSecurity.None, byte[] master = null, Type remoteType = null, IJsonRPCClientInspector inspector = null, string authHeaderValue = null)
         {
@@ -217,10 +217,10 @@ namespace Think.RPC.Client
 
             if (bytes != null)
             {
-                type = Assembly.Load(bytes).GetTypeImplementingInterface(String.Format("{0}.JsonRpcProxy_{1}", typeof(JsonRpcClientProxy).Namespace, _hashSHA1.ComputeHash(Encoding.UTF8.GetBytes(typeof(T).FullName ?? string.Empty)).ConvertByteArrayToHexString()), typeof(T));
+                type = Assembly.Load(bytes).GetTypeImplementingInterface(String.Format("{0}.JsonRpcProxy_{1}", typeof(JsonRpcClientProxy).Namespace, SHA1.HashData(Encoding.UTF8.GetBytes(typeof(T).FullName ?? string.Empty)).ConvertByteArrayToHexString()), typeof(T));
 
                 if (type != null)
-                    _proxyCache.Add(typeof(T), type);
+                    _proxyCache[typeof(T)] = type;
             }
 
             if (type == null && errors.Any())
@@ -234,7 +234,7 @@ namespace Think.RPC.Client
             var sb = new StringBuilder();
             
             var ns = typeof(TypeMapper).Namespace;
-            var hash = _hashSHA1.ComputeHash(Encoding.UTF8.GetBytes(typeof(T).FullName ?? string.Empty));
+            var hash = SHA1.HashData(Encoding.UTF8.GetBytes(typeof(T).FullName ?? string.Empty));
             
 
             sb.Append(
@@ -312,7 +312,7 @@ namespace {typeof(JsonRpcClientProxy).Namespace}
             var ctor = type.GetConstructor(args);
 
             if (ctor != null)
-                _creatorsCache.Add(type, System.Linq.Expressions.Expression.Lambda<Func<string, RpcSecurity, byte[], Type, IJsonRPCClientInspector, string, object>>(System.Linq.Expressions.Expression.New(ctor, p1, p2, p3, p4, p5, p6), p1, p2, p3, p4, p5, p6).Compile());
+                _creatorsCache.TryAdd(type, System.Linq.Expressions.Expression.Lambda<Func<string, RpcSecurity, byte[], Type, IJsonRPCClientInspector, string, object>>(System.Linq.Expressions.Expression.New(ctor, p1, p2, p3, p4, p5, p6), p1, p2, p3, p4, p5, p6).Compile());
             else
                 throw new InvalidProgramException("Unable to find correct constructor of proxy.");
 
@@ -661,6 +661,9 @@ $@"
                             : (_inspector.OnPreprocessResult(call, ask2) ??
                                SimpleJson.DeserializeObject(ask2));
 
+                        if (_remoteType != null && ((result is IDictionary<string, object> && result.isError) ?? false))
+                            throw new JsonRpcClientException(result.code, result.data);
+
                         if ((result is IDictionary<string, object> && result.exception) ?? false)
                         {
                             if (result.message == null || !result.message.StartsWith("Invalid JSON string:") || serverNegotiation)
@@ -781,6 +784,10 @@ $@"
             {
                 if (_encryptionRsaClient != null)
                     _encryptionRsaClient.Dispose();
+
+                _encryptionServer?.Dispose();
+                _encryptionAes?.Dispose();
+                _master?.Dispose();
             }
         }
     }

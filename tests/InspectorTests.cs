@@ -96,7 +96,7 @@ namespace Think.RPC.Client.Tests
             {
                 var url = $"http://127.0.0.1:{port}/calc";
                 Assert.Equal("secret", JsonRpcClientProxy.Create<ICalc>(url, secure: false, authHeaderValue: "Bearer a").Secret());
-                Assert.Contains("\"status\":401", JsonRpcClientProxy.Create<ICalc>(url, secure: false).Secret());
+                Assert.Equal("Unauthorized", Assert.Throws<JsonRpcClientProxy.JsonRpcClientException>(() => JsonRpcClientProxy.Create<ICalc>(url, secure: false).Secret()).Message);
 
                 var inspector = new AuthInspector();
                 var calc = JsonRpcClientProxy.Create<ICalc>(url, secure: false, inspector: inspector);

@@ -52,7 +52,7 @@ namespace Think.RPC.Client.Primitives
 
             var c = new ApiCall()
             {
-                Method = d.ContainsKey("m") ? d["m"].ToString() : string.Empty
+                Method = d.ContainsKey("m") ? d["m"]?.ToString() : string.Empty
             };
 
             // Arguments are read from "p", else from "a"; a missing or non-array value leaves
@@ -62,7 +62,7 @@ namespace Think.RPC.Client.Primitives
             if (a != null)
                 c.Arguments = a.Cast<JsonObject>().Select(x => new ApiCallArguments()
                 {
-                    Name = x.ContainsKey("n") ? x["n"].ToString() : string.Empty,
+                    Name = x.ContainsKey("n") ? x["n"]?.ToString() : string.Empty,
                     Value = x.ContainsKey("v") ? x["v"] : null
                 }).ToArray();
 
