@@ -359,9 +359,9 @@ $@"
             if (ReflectionHelper.IsNullableType(rType))
                 rType = rType.GetGenericArguments().First();
 
-            var atoType = m.GetCustomAttributes(true).FirstOrDefault(x => x is StringToObjectAttribute) as StringToObjectAttribute;
-            if (atoType != null)
-                return def + "return new " + (atoType.Type.FullName?.Replace("+", ".") ?? String.Empty) + "().Convert(res);";
+            var stringToObject = m.GetCustomAttributes(true).FirstOrDefault(x => x is StringToObjectAttribute) as StringToObjectAttribute;
+            if (stringToObject != null)
+                return def + "return new " + (stringToObject.Type.FullName?.Replace("+", ".") ?? String.Empty) + "().Convert(res);";
 
             if (rType.IsEnum)
                 return def + "return (" + (rType.FullName?.Replace("+", ".") ?? String.Empty) + ")(int)res;";
@@ -370,18 +370,18 @@ $@"
                 return def + "return res.ToString();";
 
             if (rType == typeof(Guid))
-                return def + @"Guid xsadffasdfs; 
+                return def + @"Guid parsedGuid; 
 
-                if (System.Guid.TryParse(res.ToString(), out xsadffasdfs))
-                    return xsadffasdfs;
+                if (System.Guid.TryParse(res.ToString(), out parsedGuid))
+                    return parsedGuid;
 
                 return System.Guid.Empty;";
 
             if (rType == typeof(Guid?))
-                return def + @"Guid xsadffasdfs; 
+                return def + @"Guid parsedGuid; 
 
-                if (System.Guid.TryParse(res.ToString(), out xsadffasdfs))
-                    return xsadffasdfs;
+                if (System.Guid.TryParse(res.ToString(), out parsedGuid))
+                    return parsedGuid;
 
                 return null;";
 
@@ -404,16 +404,16 @@ $@"
                 return String.Format("{0}return (res as IEnumerable<dynamic>).MapEnumerableByProperty<{1}>(){2};", def, (rType.FullName?.Replace("+", ".") ?? String.Empty), isArray ? ".ToArray()" : String.Empty);
 
             if (rType == typeof(string))
-                return def + "return ((" + typeof(JsonArray).FullName + ")res).Select(xsadffasdfs => xsadffasdfs.ToString()).ToArray();";
+                return def + "return ((" + typeof(JsonArray).FullName + ")res).Select(item => item.ToString()).ToArray();";
 
             if (rType == typeof(Guid))
-                return def + "return ((" + typeof(JsonArray).FullName + @")res).Select(xsadffasdfs => System.Guid.Parse(xsadffasdfs.ToString())).ToArray();";
+                return def + "return ((" + typeof(JsonArray).FullName + @")res).Select(item => System.Guid.Parse(item.ToString())).ToArray();";
 
             if (rType.IsEnum)
-                return $"{def}return (({typeof(JsonArray).FullName})res).Select(xsadffasdfs => System.Convert.ChangeType(xsadffasdfs, typeof(int))).Cast<{(rType.FullName?.Replace("+" , ".") ?? String.Empty)}>().ToArray();";
+                return $"{def}return (({typeof(JsonArray).FullName})res).Select(item => System.Convert.ChangeType(item, typeof(int))).Cast<{(rType.FullName?.Replace("+" , ".") ?? String.Empty)}>().ToArray();";
 
             if (rType.ImplementsInterface(typeof(IConvertible)))
-                return $"{def}return (({typeof(JsonArray).FullName})res).Select(xsadffasdfs => System.Convert.ChangeType(xsadffasdfs, typeof({(rType.FullName?.Replace("+", ".") ?? String.Empty)}))).Cast<{(rType.FullName?.Replace("+", ".") ?? String.Empty)}>().ToArray();";
+                return $"{def}return (({typeof(JsonArray).FullName})res).Select(item => System.Convert.ChangeType(item, typeof({(rType.FullName?.Replace("+", ".") ?? String.Empty)}))).Cast<{(rType.FullName?.Replace("+", ".") ?? String.Empty)}>().ToArray();";
 
             return def + "return res;";
         }
@@ -502,7 +502,7 @@ $@"
 
             public object Call(JsonRPCInvokeMemberBinder binder)
             {
-                var acceptUnencrypted = true;
+                var encryptRequest = true;
                 var acceptRawResult = false;
                 var serverNegotiation = (_encryptionServer == null);
 
@@ -515,7 +515,7 @@ $@"
                         MethodInfo remoteMethod = _remoteType.GetMethod(binder.Member);
                         if (remoteMethod == null)
                         {
-                            var methodAndAtrr = _remoteType.GetMethods()
+                            var methodAndAttr = _remoteType.GetMethods()
                                 .Select(x =>
                                     new
                                     {
@@ -523,10 +523,10 @@ $@"
                                                                 .FirstOrDefault() as OperationContractAttribute
                                     }).FirstOrDefault(x => x.Contract != null && x.Contract.Name == binder.Member);
 
-                            if (methodAndAtrr != null)
+                            if (methodAndAttr != null)
                             {
-                                remoteMethod = methodAndAtrr.Method;
-                                remoteAttr = methodAndAtrr.Contract;
+                                remoteMethod = methodAndAttr.Method;
+                                remoteAttr = methodAndAttr.Contract;
                             }
                         }
                         else
@@ -536,29 +536,29 @@ $@"
 
                         if (remoteMethod != null)
                         {
-                            acceptUnencrypted = !remoteMethod.GetCustomAttributes(typeof(UnsecuredRequestAttribute), true).Any();
+                            encryptRequest = !remoteMethod.GetCustomAttributes(typeof(UnsecuredRequestAttribute), true).Any();
                             acceptRawResult = remoteMethod.GetCustomAttributes(typeof(RawResponseAttribute), true).Any();
                         }
                     }
                 }
                 catch (AmbiguousMatchException)
                 {
-                    acceptUnencrypted = true;
+                    encryptRequest = true;
                 }
 
-                if (acceptUnencrypted && _encryptionRsaClient != null && _encryptionServer == null)
+                if (encryptRequest && _encryptionRsaClient != null && _encryptionServer == null)
                 {
-                    using (var acsStream = new MemoryStream())
+                    using (var handshakeStream = new MemoryStream())
                     {
-                        acsStream.WriteMagicInt(3);
+                        handshakeStream.WriteMagicInt(3);
 
                         //We have some master public key so we can send our public key encrypted
                         if (_master != null)
-                            acsStream.WriteMagicByteArray(_master.Encrypt(_encryptionRsaClient.PublicKey));
+                            handshakeStream.WriteMagicByteArray(_master.Encrypt(_encryptionRsaClient.PublicKey));
                         else
-                            acsStream.WriteMagicByteArray(_encryptionRsaClient.PublicKey);
+                            handshakeStream.WriteMagicByteArray(_encryptionRsaClient.PublicKey);
 
-                        var serverKey = Convert.FromBase64String(Ask(null, _uri, Convert.ToBase64String(acsStream.ToArray()), null, "application/json", null));
+                        var serverKey = Convert.FromBase64String(Ask(null, _uri, Convert.ToBase64String(handshakeStream.ToArray()), null, "application/json", null));
 
                         if (_secure == RpcSecurity.Aes)
                         {
@@ -587,7 +587,7 @@ $@"
                 {
                     Method = remoteAttr?.Name ?? binder.Member,
                     Arguments = binder.Arguments?.Select((a, i) => new ApiCallArguments() { Name = callInfo.ArgumentNames[i], Value = a}).ToArray(),
-                    Unsecure = _encryptionAes == null || !acceptUnencrypted,
+                    Unsecure = _encryptionAes == null || !encryptRequest,
                     Uri = _uri
                 };
 
@@ -607,7 +607,7 @@ $@"
                         {
                             reqStream.WriteMagicInt(4);
 
-                            if (acceptUnencrypted && _encryptionAes != null)
+                            if (encryptRequest && _encryptionAes != null)
                                 reqStream.WriteMagicByteArray(_encryptionAes.Encrypt(ask.ConvertStringToByteArray()));
                             else
                                 reqStream.WriteMagicByteArray(ask.ConvertStringToByteArray());
@@ -621,7 +621,7 @@ $@"
                             else
                                 reqStream.WriteMagicByteArray(_encryptionRsaClient.PublicKey);
 
-                            if (acceptUnencrypted)
+                            if (encryptRequest)
                                 reqStream.WriteMagicByteArray(_encryptionServer.Encrypt(ask.ConvertStringToByteArray()));
                             else
                                 reqStream.WriteMagicByteArray(ask.ConvertStringToByteArray());
@@ -631,35 +631,35 @@ $@"
                     }
                 }
 
-                var ask2 = Ask(call?.HttpMethod, call?.Uri ?? this._uri, (call?.HttpMethod != "GET" ? ask : null), call?.Headers, call?.ContentType, call?.Accept);
+                var response = Ask(call?.HttpMethod, call?.Uri ?? this._uri, (call?.HttpMethod != "GET" ? ask : null), call?.Headers, call?.ContentType, call?.Accept);
 
-                if (_encryptionRsaClient != null && _encryptionServer != null && !ask2.StartsWith("{") && !ask2.StartsWith("[") && !ask2.StartsWith(":"))
+                if (_encryptionRsaClient != null && _encryptionServer != null && !response.StartsWith("{") && !response.StartsWith("[") && !response.StartsWith(":"))
                 {
-                    if (ask2.StartsWith("X:"))
-                        ask2 = ask2.Substring(2);
+                    if (response.StartsWith("X:"))
+                        response = response.Substring(2);
 
                     if (_secure == RpcSecurity.Aes)
-                        ask2 = ((string)_encryptionAes.Decrypt(Convert.FromBase64String(ask2)).ConvertByteArrayToString());
+                        response = ((string)_encryptionAes.Decrypt(Convert.FromBase64String(response)).ConvertByteArrayToString());
                     else
-                        ask2 = ((string)_encryptionRsaClient.Decrypt(Convert.FromBase64String(ask2)).ConvertByteArrayToString());
+                        response = ((string)_encryptionRsaClient.Decrypt(Convert.FromBase64String(response)).ConvertByteArrayToString());
                 }
-                else if (ask2.StartsWith(":"))
+                else if (response.StartsWith(":"))
                 {
-                    ask2 = ask2.Substring(1);
+                    response = response.Substring(1);
                 }
 
                 if (acceptRawResult)
-                    return ask2;
+                    return response;
 
                 dynamic result;
-                if (ask2 != null && ask2.Trim().IsNotNullOrEmpty())
+                if (response != null && response.Trim().IsNotNullOrEmpty())
                 {
                     try
                     {
                         result = _inspector == null
-                            ? SimpleJson.DeserializeObject(ask2)
-                            : (_inspector.OnPreprocessResult(call, ask2) ??
-                               SimpleJson.DeserializeObject(ask2));
+                            ? SimpleJson.DeserializeObject(response)
+                            : (_inspector.OnPreprocessResult(call, response) ??
+                               SimpleJson.DeserializeObject(response));
 
                         if (_remoteType != null && ((result is IDictionary<string, object> && result.isError) ?? false))
                             throw new JsonRpcClientException(result.code, result.data);
@@ -667,7 +667,7 @@ $@"
                         if ((result is IDictionary<string, object> && result.exception) ?? false)
                         {
                             if (result.message == null || !result.message.StartsWith("Invalid JSON string:") || serverNegotiation)
-                                throw new JsonRpcClientException(result.message, ask2);
+                                throw new JsonRpcClientException(result.message, response);
 
                             _encryptionServer.Dispose();
                             _encryptionServer = null;
