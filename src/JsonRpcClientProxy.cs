@@ -385,7 +385,7 @@ $@"
 
                 return null;";
 
-            if ((rType as Type) != typeof(string) && ReflectionHelper.ImplementsInterface(rType, typeof(IConvertible)))
+            if (rType != typeof(string) && ReflectionHelper.ImplementsInterface(rType, typeof(IConvertible)))
                 return def + "return System.Convert.ChangeType(res, typeof(" + (rType.FullName?.Replace("+", ".") ?? String.Empty) + "));";
 
             var isArray = rType.IsArray;
@@ -594,7 +594,7 @@ $@"
                 string ask = null;
 
                 if (_inspector != null)
-                    ask = _inspector?.OnPrepareCall(call);
+                    ask = _inspector.OnPrepareCall(call);
 
                 if (String.IsNullOrEmpty(ask))
                     ask = SimpleJson.SerializeObject(call);
@@ -631,7 +631,7 @@ $@"
                     }
                 }
 
-                var response = Ask(call?.HttpMethod, call?.Uri ?? this._uri, (call?.HttpMethod != "GET" ? ask : null), call?.Headers, call?.ContentType, call?.Accept);
+                var response = Ask(call.HttpMethod, call.Uri ?? this._uri, (call.HttpMethod != "GET" ? ask : null), call.Headers, call.ContentType, call.Accept);
 
                 if (_encryptionRsaClient != null && _encryptionServer != null && !response.StartsWith("{") && !response.StartsWith("[") && !response.StartsWith(":"))
                 {
@@ -639,9 +639,9 @@ $@"
                         response = response.Substring(2);
 
                     if (_secure == RpcSecurity.Aes)
-                        response = ((string)_encryptionAes.Decrypt(Convert.FromBase64String(response)).ConvertByteArrayToString());
+                        response = _encryptionAes.Decrypt(Convert.FromBase64String(response)).ConvertByteArrayToString();
                     else
-                        response = ((string)_encryptionRsaClient.Decrypt(Convert.FromBase64String(response)).ConvertByteArrayToString());
+                        response = _encryptionRsaClient.Decrypt(Convert.FromBase64String(response)).ConvertByteArrayToString();
                 }
                 else if (response.StartsWith(":"))
                 {
@@ -748,7 +748,7 @@ $@"
                         response = result.Content.ReadAsStringAsync().Result;
                         NotifyAuthHeaderReceived(FlattenHeaders(result.Headers, result.Content?.Headers));
 
-                        if (result.StatusCode >= (HttpStatusCode)400)
+                        if (result.StatusCode >= HttpStatusCode.BadRequest)
                             response = SimpleJson.SerializeObject(new { isError = true, data = response, code = result.StatusCode.ToString(), status = result.StatusCode });
                     }
                 }
